@@ -1,0 +1,6 @@
+namespace EyeSuite.Core.Licensing;
+
+/// <summary>
+/// License state of a module.
+/// </summary>
+public enum ModuleLicenseState { ReadOnly, Trial, Licensed }
