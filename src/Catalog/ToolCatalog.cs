@@ -110,15 +110,15 @@ public sealed record ToolStatus
     /// Defaults are empty strings so JSON lacking a property still deserializes to non-null values.
     /// </summary>
     public string Id { get; init; } = "";
-    public string ProgramName { get; init; } = "";
-    public string ExePath { get; init; } = "";
-    public string Version { get; init; } = "";
-    public EyeSuite.Core.Licensing.ModuleLicenseState LicenseState { get; init; }
-    public DateTime? LicenseExpiry { get; init; }
+    public string ProgramName { get; set; } = "";
+    public string ExePath { get; set; } = "";
+    public string Version { get; set; } = "";
+    public EyeSuite.Core.Licensing.ModuleLicenseState LicenseState { get; set; }
+    public DateTime? LicenseExpiry { get; set; }
     /// <summary>
     /// LastStartUtc defaults to DateTime.MinValue when absent from the JSON.
     /// </summary>
-    public DateTime LastStartUtc { get; init; }
+    public DateTime LastStartUtc { get; set; }
 }
 
 public static class ToolStatusStore
