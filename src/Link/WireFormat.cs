@@ -100,7 +100,7 @@ public static class WireFormat
         {
             JsonValueKind.True => true,
             JsonValueKind.False => false,
-            JsonValueKind.Number => !isDouble && e.TryGetInt64(out var l) ? l : e.GetDouble(),
+            JsonValueKind.Number => !isDouble && e.TryGetInt64(out var l) ? (object)l : e.GetDouble(),
             JsonValueKind.String => e.GetString(),
             _ => null
         };
