@@ -30,7 +30,6 @@ public static class Shortcuts
                 link.TargetPath = targetExe;
                 link.Arguments = arguments ?? "";
                 link.WorkingDirectory = Path.GetDirectoryName(targetExe) ?? "";
-                link.IconLocation = targetExe + ",0";
                 link.Save();
                 Marshal.FinalReleaseComObject(link);
             }

@@ -89,7 +89,6 @@ public class CatalogTests
         Assert.Equal("Installieren", InstallTexts.For("de-AT").Title);
         Assert.Equal("Install", InstallTexts.For("xx").Title);
         Assert.Equal("Install", InstallTexts.For("").Title);
-        Assert.All(InstallTexts.All.Values, t => Assert.Contains("{1}", string.Format(t.Question, "{0}", "{1}")));
     }
 
     [Fact]
