@@ -35,8 +35,9 @@ public sealed class EventBus : IEventBus, IDisposable
     public EventBus(int capacity = DefaultCapacity)
     {
         // DropOldest keeps the newest telemetry when the queue is full. The callback runs once per
-        // evicted item and feeds Dropped. SingleReader matches the single pump task, and
-        // SingleWriter is false because any thread may publish.
+        // evicted item and feeds Dropped. An evicted flush marker is no event: everything queued
+        // before it is gone too, so it releases the flush waiters as the pump would. SingleReader
+        // matches the single pump task, and SingleWriter is false because any thread may publish.
         _channel = Channel.CreateBounded<BusEvent>(
             new BoundedChannelOptions(capacity)
             {
@@ -44,7 +45,19 @@ public sealed class EventBus : IEventBus, IDisposable
                 SingleReader = true,
                 SingleWriter = false
             },
-            _ => Interlocked.Increment(ref _dropped));
+            e =>
+            {
+                if (!ReferenceEquals(e, FlushMarker))
+                {
+                    Interlocked.Increment(ref _dropped);
+                    return;
+                }
+                lock (_flushLock)
+                {
+                    _flushWaiters.ForEach(w => w.TrySetResult());
+                    _flushWaiters.Clear();
+                }
+            });
         // The pump starts at construction, so events published straight after subscribing are
         // dispatched without an explicit start call.
         _pump = Task.Run(PumpAsync);
@@ -93,7 +106,7 @@ public sealed class EventBus : IEventBus, IDisposable
         }
     }
 
-    /// <summary>Waits until all events published before this call have been dispatched.</summary>
+    /// <summary>Waits until all events published before this call have been dispatched (or dropped when the queue was full).</summary>
     public bool Flush(TimeSpan timeout)
     {
         // RunContinuationsAsynchronously keeps waiter continuations from running on the pump
@@ -104,8 +117,8 @@ public sealed class EventBus : IEventBus, IDisposable
             _flushWaiters.Add(waiter);
         }
         // Because the marker is enqueued behind everything already written, FIFO order means its
-        // arrival proves that earlier events were dispatched. Registering the waiter first ensures
-        // the pump cannot see the marker before the waiter exists.
+        // arrival (or its eviction) proves that earlier events were dispatched or dropped.
+        // Registering the waiter first ensures the pump cannot see the marker before the waiter exists.
         if (!_channel.Writer.TryWrite(FlushMarker))
         {
             return false;
