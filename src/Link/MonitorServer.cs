@@ -56,7 +56,7 @@ public sealed class MonitorServer : IDisposable
                 // earlier ones are still being served; CurrentUserOnly keeps other accounts off
                 // the pipe.
                 server = new NamedPipeServerStream(
-                    "EyeSuite26.Monitor", PipeDirection.In,
+                    WireFormat.PipeName, PipeDirection.In,
                     NamedPipeServerStream.MaxAllowedServerInstances,
                     PipeTransmissionMode.Byte,
                     PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
@@ -101,7 +101,7 @@ public sealed class MonitorServer : IDisposable
                 // A closed stream before any line yields null, decoded as an empty hello and
                 // dropped by the check below.
                 var hello = WireFormat.DecodeHello(await reader.ReadLineAsync(ct).ConfigureAwait(false) ?? "");
-                if (hello is null || hello.V != 1 || string.IsNullOrEmpty(hello.Id))
+                if (hello is null || hello.V != WireFormat.Version || string.IsNullOrEmpty(hello.Id))
                     return; // not our protocol — ignore the connection
 
                 // A tool only shows up after a valid version-1 hello with a non-empty Id.

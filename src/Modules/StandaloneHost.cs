@@ -38,9 +38,9 @@ public sealed class StandaloneHost : IDisposable
     {
         ArgumentNullException.ThrowIfNull(module);
         ArgumentNullException.ThrowIfNull(license);
-        // Without a caller-supplied bus the host makes its own with a capacity argument of 10000,
+        // Without a caller-supplied bus the host makes its own with the default capacity,
         // and Dispose disposes it either way.
-        var host = new StandaloneHost(module, license, bus ?? new EventBus(10000));
+        var host = new StandaloneHost(module, license, bus ?? new EventBus(EventBus.DefaultCapacity));
         // Atomic publish so the app's shutdown hook (another thread) sees the instance.
         Interlocked.Exchange(ref _current, host)?.Dispose();
         return host;
