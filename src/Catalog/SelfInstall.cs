@@ -156,7 +156,6 @@ public static class SelfInstall
             Process.Start(new ProcessStartInfo(product.TargetExe, relaunchArgs ?? "") { UseShellExecute = true });
             return true;
         }
-        catch (System.ComponentModel.Win32Exception) { return false; }
         catch { return false; }
     }
 

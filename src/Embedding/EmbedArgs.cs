@@ -41,7 +41,7 @@ public static class EmbedArgs
     }
 
     /// <summary>Command-line form the host passes when spawning the tool embedded in a region.</summary>
-    public static string ArgumentsFor(nint host) => $"{HostArg} {((long)host).ToString(CultureInfo.InvariantCulture)}";
+    public static string ArgumentsFor(nint host) => $"{HostArg} {host.ToString(CultureInfo.InvariantCulture)}";
 
     static bool TryParseHandle(string s, out nint host)
     {

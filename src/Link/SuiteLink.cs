@@ -29,7 +29,7 @@ public sealed class SuiteLink : IDisposable
     /// </summary>
     static SuiteLink? _current;
 
-    readonly EyeSuite.Core.Licensing.ILicenseGate _license;
+    readonly ILicenseGate _license;
     readonly string _version;
     readonly string _exePath;
     readonly Task _loop;
@@ -46,7 +46,7 @@ public sealed class SuiteLink : IDisposable
 
     readonly CancellationTokenSource _cts = new();
 
-    SuiteLink(IEyeModule module, EyeSuite.Core.Licensing.ILicenseGate license, string version,
+    SuiteLink(IEyeModule module, ILicenseGate license, string version,
               string exePath, bool connect)
     {
         _license = license;
@@ -65,7 +65,7 @@ public sealed class SuiteLink : IDisposable
         _loop = connect ? Task.Run(() => ConnectLoopAsync(_cts.Token)) : Task.CompletedTask;
     }
 
-    public static SuiteLink Start(IEyeModule module, EyeSuite.Core.Licensing.ILicenseGate license, string version,
+    public static SuiteLink Start(IEyeModule module, ILicenseGate license, string version,
         string? exePath = null, bool connectToSuite = true)
     {
         ArgumentNullException.ThrowIfNull(module);
