@@ -1,7 +1,7 @@
 namespace EyeSuite.Core.Catalog;
 
-/// <summary>Eine Suite-Komponente als Anzeige-/Startziel.</summary>
 /// <summary>
+/// Eine Suite-Komponente als Anzeige-/Startziel.
 /// Unterscheidet <see cref="ProgramName"/> (Exe-Name, Lizenz/Trial-Schlüssel) vom
 /// Anzeigenamen <see cref="DisplayName"/> — bei KnxScanner PRO weichen beide
 /// voneinander ab.
@@ -51,8 +51,6 @@ public static class ToolCatalog
     /// Downloadadresse der Programme und Versionsdateien.
     /// </summary>
     public const string DownloadBase = "https://vendor.example/download";
-    private const string ModbusServer = DownloadBase;
-    private const string KnxServer = DownloadBase;
 
     /// <summary>
     /// Kennungen des kostenlosen KNX-IP-Scanners und seiner PRO-Variante.
@@ -74,7 +72,7 @@ public static class ToolCatalog
     public static IReadOnlyList<ToolInfo> All { get; } = new[]
     {
         new ToolInfo("knx", "KNXEye26", "KNXEye 26", "KNX", "KNX",
-            "Gruppen- und Busmonitor, Adressierung", KnxServer, "#4EA1FF",
+            "Gruppen- und Busmonitor, Adressierung", DownloadBase, "#4EA1FF",
             ProductPage: "https://vendor.example/knxeye26/#preis"),
         new ToolInfo("modbus", "ModEye26", "ModEye 26", "Modbus", "MOD",
             "Master, Slave, Register-Scan, Proxy", DownloadBase, "#F5A524",
