@@ -12,7 +12,7 @@ namespace EyeSuite.Core.Link;
 /// </summary>
 public sealed record SuiteAppearance(string Language, string Theme, long Stamp)
 {
-    /// <summary>Where the channel file sits — the same StatusData folder the rest of the suite↔tool
+    /// <summary>Where the channel file sits — the same DataFolder the rest of the suite↔tool
     /// channel uses.</summary>
     public static string FilePath => Path.Combine(EyeSuite.Core.Catalog.ToolStatusStore.DataFolder, "appearance.json");
 
